@@ -5,7 +5,6 @@
  * task definition to a temporary XML file and imports it with /Create /F, which replaces any task
  * of the same name.
  */
-using Obronix.AI.Models;
 using System.Security;
 using System.Security.Principal;
 

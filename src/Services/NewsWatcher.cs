@@ -114,3 +114,5 @@ public sealed class NewsWatcher : IDisposable
 
     public void Dispose() { _timer?.Dispose(); _timer = null; }
 }
+
+public sealed record NewsItem(string Id, string Title, string Link);

@@ -45,7 +45,7 @@ public static class SystemProxy {
     /// nonzero exit code means advproxy is unavailable. Apply and Reset then rely on WinINET and
     /// netsh import instead.
     /// </summary>
-    public static bool HasAdvProxy => (_adv ??= Proc.Run(Netsh, "winhttp show advproxy", 15000).Code == 0).Value;
+    public static bool HasAdvProxy => _adv ??= Proc.Run(Netsh, "winhttp show advproxy", 15000).Code == 0;
 
     public static string WinInet() {
         using var k = Registry.CurrentUser.OpenSubKey(InetKey);
@@ -217,7 +217,7 @@ public static class SystemProxy {
     private static string Short(string s) => s.Length > 300 ? s[..300] + "…" : s;
 
     /// <summary>Диагностика: конфигурация прокси текущего пользователя через API ОС – (PAC, Proxy, AutoDetect).</summary>
-    public static (string pac, string proxy, bool autoDetect)? BrowserConfig() {
+    public static (string Pac, string Proxy, bool Auto)? BrowserConfig() {
         var cfg = new IeProxyConfig();
         try {
             // On failure the finally still runs, but every pointer is zero because cfg started

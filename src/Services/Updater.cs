@@ -236,4 +236,7 @@ namespace Obronix.AI.Services
             catch { }
         }
     }
+
+    /// <summary>Версия из подписанного файла: адрес установщика, зеркало, размер, sha256, доля раздачи и заметки.</summary>
+    public sealed record UpdateInfo(Version Version, string Url, string Mirror, long Size, string Sha256, int Percent, string Notes);
 }
