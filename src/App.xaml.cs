@@ -31,6 +31,9 @@ public partial class App : Application
     protected override void OnLaunched(LaunchActivatedEventArgs e)
     {
         Toast.Init();
+        // До окна: уборка 1.x включает автозапуск, акция меняет срок пробного периода – окно покажет уже итог.
+        Migration.CleanupOldAutostart();
+        License.ApplyTrialPromo();
         _window = new MainWindow();
         if (!Program.HasArg(_args, "--background")) _window.ShowAndActivate();
         CreateTray();
@@ -52,8 +55,6 @@ public partial class App : Application
     {
         try
         {
-            Migration.CleanupOldAutostart();
-            License.ApplyTrialPromo();
             if (Settings.AutoStart) AutoStart.Apply(true);
             if (JsonFile.Str(Settings.Snapshot(), "mode") == "paid")
             {
