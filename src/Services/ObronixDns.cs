@@ -19,17 +19,17 @@ public static class ObronixDns
 
     public static bool Applied => JsonFile.Bool(Settings.Snapshot(), "obronixDnsApplied") == true;
 
-    private static List<string> List(string key) =>
+    private static List<string> Stored(string key) =>
         Settings.Snapshot()[key] is JsonArray a ? a.Select(n => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null).OfType<string>().ToList() : [];
 
     /// <summary>Имена OpenAI: встроенные и добавленные сводкой узлов (nrpt).</summary>
     private static List<string> Names() => OpenAiNames.Concat(List("nrptExtra")).Distinct().ToList();
     /// <summary>Имена Antigravity из сводки узлов (nrpt2).</summary>
-    public static List<string> V2Names() => List("nrptV2");
+    public static List<string> V2Names() => Stored("nrptV2");
     public static List<string> ActiveV2Names() => Pass.AgAllowed ? V2Names() : [];
 
     /// <summary>DNS-серверы Obronix.one из сводки узлов, а без неё – адреса узлов.</summary>
-    public static List<string> Servers() => List("dnsServers") is { Count: > 0 } s ? s : Nodes.All.Select(n => n.Ip).ToList();
+    public static List<string> Servers() => Stored("dnsServers") is { Count: > 0 } s ? s : Nodes.All.Select(n => n.Ip).ToList();
     /// <summary>Для имён OpenAI первым идёт текущий узел: его адрес и вернёт DNS.</summary>
     public static List<string> OpenAiServers() => new[] { Nodes.Current.Ip }.Concat(Servers()).Distinct().ToList();
 
@@ -45,7 +45,7 @@ public static class ObronixDns
         if (v is not JsonArray a) return;
         var got = a.Select(n => n is JsonValue j && j.TryGetValue<string>(out var s) ? s.Trim().ToLowerInvariant() : null)
             .OfType<string>().Where(valid).Distinct().ToList();
-        if (got.SequenceEqual(List(key))) return;
+        if (got.SequenceEqual(Stored(key))) return;
         Settings.Set(key, new JsonArray(got.Select(s => (JsonNode?)s).ToArray()));
         Log.Info($"Obronix.one DNS ({reason}): {key} = {string.Join(",", got)}");
         if (Applied) _ = Sync("сводка узлов");
