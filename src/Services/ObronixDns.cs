@@ -23,7 +23,7 @@ public static class ObronixDns
         Settings.Snapshot()[key] is JsonArray a ? a.Select(n => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null).OfType<string>().ToList() : [];
 
     /// <summary>Имена OpenAI: встроенные и добавленные сводкой узлов (nrpt).</summary>
-    private static List<string> Names() => OpenAiNames.Concat(List("nrptExtra")).Distinct().ToList();
+    private static List<string> Names() => OpenAiNames.Concat(Stored("nrptExtra")).Distinct().ToList();
     /// <summary>Имена Antigravity из сводки узлов (nrpt2).</summary>
     public static List<string> V2Names() => Stored("nrptV2");
     public static List<string> ActiveV2Names() => Pass.AgAllowed ? V2Names() : [];
