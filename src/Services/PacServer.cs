@@ -263,13 +263,7 @@ public static class PacServer
                 : (false, $"ответ {(int)resp.StatusCode} без FindProxyForURL ({body.Length} байт) за {sw.ElapsedMilliseconds} мс");
         }
         catch (OperationCanceledException) { return (false, $"нет ответа за {sw.ElapsedMilliseconds / 1000} с"); }
-        catch (Exception ex)
-        {
-            SocketException? sock = null;
-            // Walks the InnerException chain and stops at the first SocketException, whose codes
-            // are appended to the message.
-            for (var e = ex; e != null && sock == null; e = e.InnerException) sock = e as SocketException;
-            return (false, $"{Log.Chain(ex)}" + (sock != null ? $" [сокет {sock.ErrorCode} {sock.SocketErrorCode}]" : "") + $" за {sw.ElapsedMilliseconds} мс");
-        }
+        // The codes of the first SocketException in the chain are appended to the message.
+        catch (Exception ex) { return (false, Net.Tagged(ex, Log.Chain(ex)) + $" за {sw.ElapsedMilliseconds} мс"); }
     }
 }
