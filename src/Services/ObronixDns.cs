@@ -19,8 +19,10 @@ public static class ObronixDns
 
     public static bool Applied => JsonFile.Bool(Settings.Snapshot(), "obronixDnsApplied") == true;
 
-    private static List<string> Stored(string key) =>
-        Settings.Snapshot()[key] is JsonArray a ? a.Select(n => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null).OfType<string>().ToList() : [];
+    /// <summary>Строки массива JSON; не массив – пусто, не строки пропускаются.</summary>
+    private static IEnumerable<string> Strings(JsonNode? node) =>
+        node is JsonArray a ? a.Select(n => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : null).OfType<string>() : [];
+    private static List<string> Stored(string key) => Strings(Settings.Snapshot()[key]).ToList();
 
     /// <summary>Имена OpenAI: встроенные и добавленные сводкой узлов (nrpt).</summary>
     private static List<string> Names() => OpenAiNames.Concat(Stored("nrptExtra")).Distinct().ToList();
@@ -42,9 +44,8 @@ public static class ObronixDns
     /// <summary>Берёт из сводки только проверенные значения; при изменении, пока правила стоят, переписывает их.</summary>
     private static void Update(string key, JsonNode? v, string reason, Func<string, bool> valid)
     {
-        if (v is not JsonArray a) return;
-        var got = a.Select(n => n is JsonValue j && j.TryGetValue<string>(out var s) ? s.Trim().ToLowerInvariant() : null)
-            .OfType<string>().Where(valid).Distinct().ToList();
+        if (v is not JsonArray) return;
+        var got = Strings(v).Select(s => s.Trim().ToLowerInvariant()).Where(valid).Distinct().ToList();
         if (got.SequenceEqual(Stored(key))) return;
         Settings.Set(key, new JsonArray(got.Select(s => (JsonNode?)s).ToArray()));
         Log.Info($"Obronix.one DNS ({reason}): {key} = {string.Join(",", got)}");
