@@ -38,7 +38,7 @@ public static class PacServer
     public static bool Running => _listener != null;
 
     /// <summary>
-    /// Keyed by URL. Fetch removes each entry in its finally block, so a later request starts a
+    /// Keyed by URL. Fetch removes each entry once its task has ended, so a later request starts a
     /// fresh download.
     /// </summary>
     static readonly ConcurrentDictionary<string, Task<string?>> InFlight = new();
@@ -99,12 +99,13 @@ public static class PacServer
         {
             try
             {
-                c.ReceiveTimeout = 5000;
+                // ReceiveTimeout does not reach async reads, so the 5 s wait is a token.
+                using var wait = new CancellationTokenSource(5000);
                 var s = c.GetStream();
                 var buf = new byte[4096];
                 // Only one read of at most 4096 bytes is made. Only the first line is used, so the
                 // rest of the headers are ignored.
-                var n = await s.ReadAsync(buf);
+                var n = await s.ReadAsync(buf, wait.Token);
                 var req = Encoding.ASCII.GetString(buf, 0, Math.Max(0, n));
                 var first = req.Split('\n')[0];
                 string body, status, source = "";
@@ -182,34 +183,36 @@ public static class PacServer
     }
 
     // Одна загрузка на адрес: параллельные запросы ждут одну и ту же задачу.
-    public static Task<string?> Fetch(string url) => InFlight.GetOrAdd(url, u => Task.Run<string?>(async () =>
+    public static Task<string?> Fetch(string url)
     {
-        try
+        var task = InFlight.GetOrAdd(url, u => Task.Run<string?>(async () =>
         {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var body = await Net.Direct.GetStringAsync(u, cts.Token);
-            // Bodies without the function name are rejected, so an error page never reaches the
-            // cache.
-            if (!body.Contains("FindProxyForURL", StringComparison.Ordinal))
+            try
             {
-                Log.Error("Сервер вернул не PAC-файл: " + u, null);
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var body = await Net.Direct.GetStringAsync(u, cts.Token);
+                // Bodies without the function name are rejected, so an error page never reaches the
+                // cache.
+                if (!body.Contains("FindProxyForURL", StringComparison.Ordinal))
+                {
+                    Log.Error("Сервер вернул не PAC-файл: " + u, null);
+                    return null;
+                }
+                SaveCache(u, body);
+                return body;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Ошибка получения PAC файла: " + ex.Message, null);
                 return null;
             }
-            SaveCache(u, body);
-            return body;
-        }
-        catch (Exception ex)
-        {
-            Log.Error("Ошибка получения PAC файла: " + ex.Message, null);
-            return null;
-        }
-        finally
-        {
-            // Removing the entry in finally lets a later call retry after either a failure or a
-            // success.
-            InFlight.TryRemove(u, out _);
-        }
-    }));
+        }));
+        // Removing the entry once the task has ended lets a later call retry after either a
+        // failure or a success. The continuation runs after GetOrAdd has stored the task, even for
+        // a fetch that fails at once, and removes only that task.
+        task.ContinueWith(t => InFlight.TryRemove(new KeyValuePair<string, Task<string?>>(url, t)));
+        return task;
+    }
 
     public static string? ReadCache(string url)
     {
