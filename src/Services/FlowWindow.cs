@@ -189,6 +189,13 @@ public static class FlowWindow
     // Проверяется до запуска: с такой политикой окно пошло бы мимо сервера.
     private static readonly string[] ProxyPolicies = { "ProxyMode", "ProxyServer", "ProxyPacUrl", "ProxySettings", "ProxyServerMode" };
 
+    /// <summary>Value count of a subkey, or null when it is missing; the subkey is closed again at once.</summary>
+    private static int? SubValues(RegistryKey key, string name)
+    {
+        using var sub = key.OpenSubKey(name);
+        return sub?.ValueCount;
+    }
+
     /// <summary>
     /// Returns "прокси" or "расширения" for the first problem found, or null. OpenCore compares
     /// against the literal "прокси" to pick its message, so the strings must stay in step. HKLM is
@@ -211,13 +218,13 @@ public static class FlowWindow
                     // null and an empty one 0, both failing "> 0". A key that can't be read counts
                     // as no policy.
                     if (b.Firefox
-                        ? key.OpenSubKey("Proxy") != null
+                        ? SubValues(key, "Proxy") != null
                         : ProxyPolicies.Any(v => key.GetValue(v) != null))
                         return "прокси";
                     // Расширения, поставленные политикой, в защищённом окне недопустимы.
                     if (b.Firefox
-                        ? key.OpenSubKey(@"Extensions\Install") != null || key.OpenSubKey("ExtensionSettings") != null || key.GetValue("ExtensionSettings") != null
-                        : key.OpenSubKey("ExtensionInstallForcelist")?.ValueCount > 0)
+                        ? SubValues(key, @"Extensions\Install") != null || SubValues(key, "ExtensionSettings") != null || key.GetValue("ExtensionSettings") != null
+                        : SubValues(key, "ExtensionInstallForcelist") > 0)
                         return "расширения";
                 }
                 catch { }
