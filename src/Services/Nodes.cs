@@ -140,9 +140,9 @@ public static class Nodes
 
         // Узлы, чей pass подряд не отвечает, исключаем — но только если останется хоть один другой.
         var candidates = weights is null ? new() : All.Where(n => weights.ContainsKey(n.Id)).ToList();
-        var down = candidates.Where(n => Pass.FailRun(n.Id) >= 3).ToList();
+        var down = candidates.Where(n => Pass.FailRun(n.Id) >= Pass.FailoverAfter).ToList();
         // The condition down.Count < candidates.Count keeps at least one candidate. If every node
-        // has failed 3 or more times in a row, none is excluded.
+        // has failed Pass.FailoverAfter or more times in a row, none is excluded.
         if (down.Count > 0 && down.Count < candidates.Count)
         {
             Log.Info($"Узел приложения ({reason}): {string.Join(",", down.Select(n => n.Id))} не отвечает – не выбираем");
