@@ -142,11 +142,11 @@ public static class DnsProbe
 
     /// <summary>
     /// Правила NRPT. Applied — правила в SYSTEM (Dnscache) с указанным комментарием;
-    /// Unused — число правил в SOFTWARE (политики GPO).
+    /// Policy — число правил в SOFTWARE (политики GPO).
     /// </summary>
-    public static (int Applied, int Unused) NrptRules(string comment)
+    public static (int Applied, int Policy) NrptRules(string comment)
     {
-        int applied = 0, unused = 0;
+        int applied = 0, policy = 0;
         try
         {
             using (var k = Microsoft.Win32.Registry.LocalMachine
@@ -161,9 +161,9 @@ public static class DnsProbe
                 .OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient\DnsPolicyConfig");
             // A missing policy key counts as zero; an exception keeps whatever counts were
             // reached.
-            unused = s?.SubKeyCount ?? 0;
+            policy = s?.SubKeyCount ?? 0;
         }
         catch { }
-        return (applied, unused);
+        return (applied, policy);
     }
 }
