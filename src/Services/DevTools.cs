@@ -83,7 +83,7 @@ public static class DevTools
         if (!File.Exists(BackupPath))
         {
             var values = new JsonObject();
-            foreach (var kv in prior) values[kv.Key] = kv.Value is null ? null : JsonValue.Create((string)kv.Value);
+            foreach (var kv in prior) values[kv.Key] = kv.Value is null ? null : JsonValue.Create(kv.Value);
             JsonFile.Write(BackupPath, new JsonObject { ["savedAt"] = License.Iso(DateTime.UtcNow), ["values"] = values });
             Log.Info("Прежние переменные окружения пользователя сохранены");
         }
@@ -136,15 +136,15 @@ public static class DevTools
                 {
                     if (want)
                     {
-                        var live0 = Vars.ToDictionary(v => v, Get);
-                        var expected0 = Expected(live0["NO_PROXY"]);
-                        if (live0["HTTP_PROXY"] != expected0["HTTP_PROXY"]
-                            || live0["HTTPS_PROXY"] != expected0["HTTPS_PROXY"]
-                            || !HasAllOurs(live0["NO_PROXY"]))
+                        var live = Vars.ToDictionary(v => v, Get);
+                        var expected = Expected(live["NO_PROXY"]);
+                        if (live["HTTP_PROXY"] != expected["HTTP_PROXY"]
+                            || live["HTTPS_PROXY"] != expected["HTTPS_PROXY"]
+                            || !HasAllOurs(live["NO_PROXY"]))
                         {
                             // Переменные устарели или изменены извне – перезаписываем.
                             Log.Info("Переменные окружения для Codex устарели или изменены – записываем актуальные");
-                            Set(expected0);
+                            Set(expected);
                         }
                     }
                     else if (!_orphanChecked)

@@ -83,9 +83,9 @@ public static class Diagnostics
             // One entry per known node; FailRun is appended only when positive. Example: a node
             // whose last state failed three times in a row reads "<id>: сбой <code> <error> (3
             // подряд)". A node with no recorded state reads "нет данных".
-            var perNode = string.Join("; ", Nodes.All.Select(on => Pass.NodeStates.TryGetValue(on.Id, out var st)
-                ? $"{on.Id}: {(st.Ok ? "ok" : "сбой")} {st.Code} {st.Error}{(Pass.FailRun(on.Id) > 0 ? $" ({Pass.FailRun(on.Id)} подряд)" : "")}"
-                : on.Id + ": нет данных"));
+            var perNode = string.Join("; ", Nodes.All.Select(n => Pass.NodeStates.TryGetValue(n.Id, out var st)
+                ? $"{n.Id}: {(st.Ok ? "ok" : "сбой")} {st.Code} {st.Error}{(Pass.FailRun(n.Id) > 0 ? $" ({Pass.FailRun(n.Id)} подряд)" : "")}"
+                : n.Id + ": нет данных"));
             // Health.Ok maps to Ok and Problem to Fail; any other value becomes Warn. Raw starts
             // with the denial reason, or "-" when Pass.Denied is empty.
             Add("Подтверждение доступа", pass == Pass.Health.Ok ? CheckStatus.Ok : pass == Pass.Health.Problem ? CheckStatus.Fail : CheckStatus.Warn,
@@ -155,13 +155,12 @@ public static class Diagnostics
         progress?.Report("Настройки Windows…");
         // The seven synchronous Windows proxy readers run together on a thread-pool thread. Their
         // results feed the paid-mode rows, the report-only row and the foreign-proxy check.
-        var (inet, user, machine, policy2, route, hklm, bc) = await Task.Run(() =>
+        var (inet, user, machine, proxyPolicy, route, hklm, bc) = await Task.Run(() =>
             (SystemProxy.WinInet(), SystemProxy.WinHttp("user"), SystemProxy.WinHttp("machine"), SystemProxy.Policy(), SystemProxy.RouteFor("https://chatgpt.com/"), SystemProxy.HklmAutoConfig(), SystemProxy.BrowserConfig()));
-        // bc is nullable; the pattern binds it to b so the text can say that Windows returned
-        // nothing. Otherwise the text lists PAC, proxy and auto-detect, writing "нет" for each
-        // missing value.
-        string bcRaw = bc is var b && b is null ? "Windows не отдала настройки браузеров"
-            : $"Windows отдаёт браузерам: PAC {(b!.Value.Pac is { } p ? p : "нет")}, прокси {(b.Value.Proxy is { } x ? x : "нет")}, автоопределение {(b.Value.Auto ? "да" : "нет")}";
+        // bc is null when Windows returned nothing. Otherwise the text lists PAC, proxy and
+        // auto-detect, writing "нет" for each missing value.
+        string bcRaw = bc is not { } b ? "Windows не отдала настройки браузеров"
+            : $"Windows отдаёт браузерам: PAC {b.Pac ?? "нет"}, прокси {b.Proxy ?? "нет"}, автоопределение {(b.Auto ? "да" : "нет")}";
 
         bool browsersOurs;
         // Route, PAC and browser rows are added only while the mode is on.
@@ -192,7 +191,7 @@ public static class Diagnostics
         }
         // Added even with the mode off, so the report always carries every raw proxy reading.
         // reportOnly keeps this row out of the copied text.
-        Add("Прокси Windows", CheckStatus.Info, "", $"WinINET {inet ?? "нет"}; WinHTTP пользователя {user ?? "нет"}, машины {machine ?? "нет"}; HKLM {hklm ?? "нет"}; политика {policy2?.ToString() ?? "нет"}; {bcRaw}", reportOnly: true);
+        Add("Прокси Windows", CheckStatus.Info, "", $"WinINET {inet ?? "нет"}; WinHTTP пользователя {user ?? "нет"}, машины {machine ?? "нет"}; HKLM {hklm ?? "нет"}; политика {proxyPolicy?.ToString() ?? "нет"}; {bcRaw}", reportOnly: true);
 
         // With the mode on, the live settings are the app's own, so the value saved as
         // machinePacBefore is tested instead. With the mode off, the machine, user and WinINET
@@ -215,7 +214,7 @@ public static class Diagnostics
             string[] got;
             // Only IPv4 answers are kept, as text. A failed lookup becomes one entry, "ошибка: …",
             // which can never equal a node IP.
-            try { got = (await Dns.GetHostAddressesAsync("codex-cloud-backend.chatgpt.com")).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()).ToArray(); }
+            try { got = (await Dns.GetHostAddressesAsync("codex-cloud-backend.chatgpt.com")).Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).ToArray(); }
             catch (Exception dns) { got = new[] { "ошибка: " + dns.Message }; browsersOurs = false; }
             // Success needs at least one answer equal to a node IP. For example, answers A and B
             // pass when B is a node address.
@@ -279,7 +278,7 @@ public static class Diagnostics
         var env = Environment.GetEnvironmentVariable("HTTPS_PROXY", EnvironmentVariableTarget.User);
         // A user-level HTTPS_PROXY is flagged only when it mentions no node IP at all. A value
         // pointing at any node, even one other than the current node, passes.
-        if (env != null && !env.Contains(Nodes.Current.Ip) && !Nodes.All.Any(on => env.Contains(on.Ip))) Add("Переменная HTTPS_PROXY", CheckStatus.Warn, "задан чужой прокси для программ");
+        if (env != null && !env.Contains(Nodes.Current.Ip) && !Nodes.All.Any(n => env.Contains(n.Ip))) Add("Переменная HTTPS_PROXY", CheckStatus.Warn, "задан чужой прокси для программ");
 
         progress?.Report("Готово");
         return res;
@@ -314,7 +313,7 @@ public static class Diagnostics
         // Only IPv4 answers are kept. A failed lookup goes to WhyBypass without answers, so the
         // check moves from the hosts file straight to the NRPT rule and direct queries. The row is
         // a Warn, never a Fail.
-        try { addrs = (await Dns.GetHostAddressesAsync(host)).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()).ToArray(); }
+        try { addrs = (await Dns.GetHostAddressesAsync(host)).Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).ToArray(); }
         catch (Exception e) { var (place, ns) = await WhyBypass(host, ObronixDns.Servers()); return (CheckStatus.Warn, "имя не разрешается: " + place, $"{host}: {e.Message}; {ns}"); }
         // The first answer equal to a node IP is the one connected to. If no answer matches, all
         // answers go to WhyBypass to find where the name was sent.
@@ -348,35 +347,35 @@ public static class Diagnostics
         {
             // NRPT counts still go into the chain, so the report shows the rule state in this case
             // too.
-            var (r0, d0) = DnsProbe.NrptRules("OBRONIX AI");
+            var (localRules, localPolicy) = DnsProbe.NrptRules("OBRONIX AI");
             return (local == "0.0.0.0" ? "его блокирует программа или настройка на этом компьютере – Windows получает адрес 0.0.0.0"
                 : "его перехватывает программа на этом компьютере – Windows получает для него локальный адрес " + local,
-                $"ответ Windows – адрес компьютера; правил NRPT приложения {r0}, в политике {d0}");
+                $"ответ Windows – адрес компьютера; правил NRPT приложения {localRules}, в политике {localPolicy}");
         }
         var (rules, policy) = DnsProbe.NrptRules("OBRONIX AI");
         var rulesText = $"правил NRPT приложения {rules}, в политике {policy}";
         // A count of zero returns at once, without querying any server.
         if (rules == 0) return ("правило DNS приложения пропало из Windows – перезапустите OBRONIX AI", rulesText);
         var tries = new List<string>();
-        DnsProbe.Answer? got2 = null;
+        DnsProbe.Answer? direct = null;
         var replied = false;
         // At most the first two servers are asked, each with a 3 s limit, stopping at the first
         // one that returns addresses. Example: the first times out and the second returns
-        // NXDOMAIN, so got2 stays null, replied becomes true and the result reads "не дал адреса".
+        // NXDOMAIN, so direct stays null, replied becomes true and the result reads "не дал адреса".
         foreach (var ns in servers.Take(2))
         {
             var a = await DnsProbe.QueryA(ns, host, 3000);
             tries.Add($"{ns}:53 → {(a.Addrs is { Length: > 0 } ? string.Join(" ", a.Addrs) : a.Error ?? "без адресов")}, {a.Ms} мс");
-            if (a.Addrs is { Length: > 0 }) { got2 = a; break; }
+            if (a.Addrs is { Length: > 0 }) { direct = a; break; }
             // An empty answer, NXDOMAIN, REFUSED or another RCODE still counts as a reply from the server.
             if (a.Addrs != null || a.Error is "NXDOMAIN" or "REFUSED" || (a.Error?.StartsWith("RCODE") ?? false)) replied = true;
         }
         var chain = rulesText + "; напрямую " + string.Join("; ", tries);
         // Remaining outcomes: a reply without addresses, no reply at all, addresses that are not
         // node IPs, or correct addresses, which leaves the resolver path on this computer.
-        if (got2 == null && replied) return ("сервер DNS Obronix.one на прямой запрос не дал адреса", chain);
-        if (got2 == null) return ("сервер DNS Obronix.one не ответил на прямой запрос – запросы DNS к нему не пропускает сеть или сетевой фильтр на компьютере", chain);
-        if (!got2.Addrs.Any(a => Nodes.All.Any(n => n.Ip == a))) return ("ответ DNS подменяется по пути к серверу Obronix.one – так делают роутер, провайдер или сетевой фильтр на компьютере (антивирус, AdGuard и похожие)", chain);
+        if (direct == null && replied) return ("сервер DNS Obronix.one на прямой запрос не дал адреса", chain);
+        if (direct == null) return ("сервер DNS Obronix.one не ответил на прямой запрос – запросы DNS к нему не пропускает сеть или сетевой фильтр на компьютере", chain);
+        if (!direct.Addrs.Any(a => Nodes.All.Any(n => n.Ip == a))) return ("ответ DNS подменяется по пути к серверу Obronix.one – так делают роутер, провайдер или сетевой фильтр на компьютере (антивирус, AdGuard и похожие)", chain);
         return ("сервер Obronix.one отвечает верно, но Windows не применяет правило DNS приложения – его обходит другая программа или настройка на компьютере", chain);
     }
 
@@ -388,7 +387,7 @@ public static class Diagnostics
     {
         try
         {
-            using var s = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             using var cts = new CancellationTokenSource(3000);
             // The stopwatch starts after the socket is created, so only the connect is timed.
             var sw = Stopwatch.StartNew();
@@ -404,13 +403,13 @@ public static class Diagnostics
     }
 
     // The reason, not just "нет связи" – the same data that goes into a report.
-    internal static async Task<(int Code, string Body, string? Err)> Get(System.Net.Http.HttpClient c, string url)
+    internal static async Task<(int Code, string Body, string? Err)> Get(HttpClient c, string url)
     {
         // The body is cut to 4000 characters, and any non-2xx status is returned as a code rather
         // than an error. Failures return code 0 with a tagged message. A cancellation, which is
         // how HttpClient reports its timeout, gets a fixed text that Friendly recognises.
         try { using var r = await c.GetAsync(url); var b = await r.Content.ReadAsStringAsync(); return ((int)r.StatusCode, b.Length > 4000 ? b[..4000] : b, null); }
-        catch (System.Net.Http.HttpRequestException he) { return (0, "", Net.Tagged(he, he.HttpRequestError + ": " + he.Message)); }
+        catch (HttpRequestException he) { return (0, "", Net.Tagged(he, he.HttpRequestError + ": " + he.Message)); }
         catch (TaskCanceledException) { return (0, "", "нет ответа за 15 с"); }
         catch (Exception e) { return (0, "", Net.Tagged(e, e.Message)); }
     }

@@ -303,9 +303,9 @@ public static class FlowWindow
     public static void WriteFirefoxPrefs(FlowBrowser b, AppNode node)
     {
         // bool.ToString() даёт «True», и Firefox считает файл испорченным.
-        static string H(object v) => v switch { bool x => x ? "true" : "false", int i => i.ToString(System.Globalization.CultureInfo.InvariantCulture), _ => "\"" + v.ToString()!.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" };
+        static string PrefValue(object v) => v switch { bool x => x ? "true" : "false", int i => i.ToString(System.Globalization.CultureInfo.InvariantCulture), _ => "\"" + v.ToString()!.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" };
         // Proxy type 1 sends both HTTP and SSL to the node's port 8889, with empty SOCKS and
-        // no_proxies_on so no host is exempt. H formats values: true as true, 8889 as 8889,
+        // no_proxies_on so no host is exempt. PrefValue formats values: true as true, 8889 as 8889,
         // strings with backslashes then quotes escaped, so a"b becomes "a\"b".
         var prefs = new (string K, object V)[]
         {
@@ -341,7 +341,7 @@ public static class FlowWindow
         // Each pref becomes one user_pref line; the whole file is rewritten, so a node change
         // replaces the old proxy address and hand edits to user.js don't survive.
         var text = "// OBRONIX AI: окно Google Flow – файл переписывается при каждом открытии\n"
-            + string.Concat(prefs.Select(p => $"user_pref(\"{p.K}\", {H(p.V)});\n"));
+            + string.Concat(prefs.Select(p => $"user_pref(\"{p.K}\", {PrefValue(p.V)});\n"));
         // UTF8Encoding(false) writes no byte-order mark. The profile folder must exist; OpenCore
         // creates it just before.
         File.WriteAllText(Path.Combine(b.ProfileDir, "user.js"), text, new UTF8Encoding(false));
@@ -445,10 +445,10 @@ public static class FlowWindow
         }
 
         // A failed probe blocks the launch even when the node is confirmed.
-        var (ok, iss, det) = await Probe(node);
-        Log.Info($"Окно Flow ({reason}): проверка – {iss}; {det}");
+        var (ok, probeReason, probeDetail) = await Probe(node);
+        Log.Info($"Окно Flow ({reason}): проверка – {probeReason}; {probeDetail}");
         if (!ok)
-            return (false, $"Google Flow через сервер сейчас не открывается: {iss}. Попробуйте позже или нажмите «Проверить подключение».");
+            return (false, $"Google Flow через сервер сейчас не открывается: {probeReason}. Попробуйте позже или нажмите «Проверить подключение».");
 
         try
         {
@@ -507,7 +507,7 @@ public static class FlowWindow
             ["profile"] = Directory.Exists(b.ProfileDir),
             ["policy"] = PolicyProblem(b),
         }).ToArray()),
-        ["profile"] = Chosen() is { } b0 && Directory.Exists(b0.ProfileDir),
+        ["profile"] = Chosen() is { } chosen && Directory.Exists(chosen.ProfileDir),
         ["flowNode"] = JsonFile.Str(Settings.Snapshot(), "flowNode"),
         ["lastResult"] = LastResult,
         ["lastOpenedAt"] = LastOpenedAt == default ? null : License.Iso(LastOpenedAt.UtcDateTime),

@@ -31,10 +31,10 @@ public static class Migration {
             }
             string link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "OBRONIX AI.lnk");
             if (File.Exists(link)) { File.Delete(link); Log.Info("удалён ярлык автозагрузки OBRONIX AI 1.x"); migrated = true; }
-            string recycled = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBRONIX", "AI", "launcher");
+            string launcher = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OBRONIX", "AI", "launcher");
             // Failures here are swallowed separately, so a locked folder doesn't prevent the
             // settings update below.
-            if (Directory.Exists(recycled)) { try { Directory.Delete(recycled, true); } catch { } }
+            if (Directory.Exists(launcher)) { try { Directory.Delete(launcher, true); } catch { } }
             if (migrated) Settings.Set("autoStart2", true);
         } catch (Exception ex) { Log.Error("уборка автозапуска OBRONIX AI 1.x", ex); }
     }

@@ -67,7 +67,7 @@ public static class SystemProxy {
         using var k = Registry.LocalMachine.OpenSubKey(PolicyKey);
         // Only an int (DWORD) value is returned; a missing key, missing value or other type gives
         // null.
-        return k?.GetValue("ProxySettingsPerUser") is int i ? i : (int?)null;
+        return k?.GetValue("ProxySettingsPerUser") is int i ? i : null;
     }
 
     public static string HklmAutoConfig() {
@@ -113,10 +113,10 @@ public static class SystemProxy {
         // touching any setting, and Net.Blocked picks a firewall message or a connectivity
         // message.
         if (!local) {
-            var (remote, d0) = await PacServer.Probe(remotePac);
+            var (remote, remoteDiag) = await PacServer.Probe(remotePac);
             if (!remote) {
-                Log.Warn("PAC validation failed for: " + target + " – " + d0);
-                return (false, Net.Blocked(d0) ? "Windows не даёт OBRONIX AI подключиться к серверу: проверьте брандмауэр и антивирус, разрешите в них OBRONIX AI и повторите."
+                Log.Warn("PAC validation failed for: " + target + " – " + remoteDiag);
+                return (false, Net.Blocked(remoteDiag) ? "Windows не даёт OBRONIX AI подключиться к серверу: проверьте брандмауэр и антивирус, разрешите в них OBRONIX AI и повторите."
                                               : "Файл настроек прокси недоступен. Проверьте интернет и повторите.");
             }
         }
@@ -132,7 +132,7 @@ public static class SystemProxy {
         // Recorded once, with "none" for an absent value, so Reset can tell "was absent" from
         // "never recorded" (null).
         if (Settings.Snapshot()["policyBefore"] == null)
-            Settings.Patch(o => o["policyBefore"] = (Policy()?.ToString() ?? "none"));
+            Settings.Patch(o => o["policyBefore"] = Policy()?.ToString() ?? "none");
 
         // Without advproxy, WinINET is set first and WinHTTP imports it. With advproxy, the user
         // scope gets the target with a <local> bypass, and WinINET is written only if netsh
@@ -163,24 +163,24 @@ public static class SystemProxy {
         Log.Info("Снимаем системные настройки прокси (" + reason + ")");
         // A single snapshot supplies both saved values before they are removed at the end.
         JsonObject s = Settings.Snapshot();
-        string managedBefore = JsonFile.Str(s, "machinePacBefore");
+        string machineBefore = JsonFile.Str(s, "machinePacBefore");
         string inet = WinInet();
         if (HasAdvProxy) {
             string machine = WinHttp("machine");
             string user = WinHttp("user");
             // Machine scope counts as ours only when it holds one of our URLs and differs from the
             // saved pre-Apply value.
-            bool machineOurs = Nodes.IsOurPacUrl(machine) && !string.Equals(machine, managedBefore, StringComparison.OrdinalIgnoreCase);
+            bool machineOurs = Nodes.IsOurPacUrl(machine) && !string.Equals(machine, machineBefore, StringComparison.OrdinalIgnoreCase);
             // If any scope holds our URL, the user scope is cleared, whatever it currently holds.
             bool wasOurs = machineOurs || Nodes.IsOurPacUrl(user) || Nodes.IsOurPacUrl(inet);
             // With no saved value, our machine PAC is cleared; with one, it is restored to that
             // value below instead.
-            if (machineOurs && managedBefore == null) { SetWinHttp("machine", "", ""); Log.Info("WinHTTP: machine-scope сброшен"); }
+            if (machineOurs && machineBefore == null) { SetWinHttp("machine", "", ""); Log.Info("WinHTTP: machine-scope сброшен"); }
             if (wasOurs) { SetWinHttp("user", "", ""); Log.Info("WinHTTP: user-scope сброшен"); }
-            if (machineOurs && managedBefore != null) { SetWinHttp("machine", managedBefore, ""); Log.Info("WinHTTP: machine-scope возвращён на " + managedBefore); }
+            if (machineOurs && machineBefore != null) { SetWinHttp("machine", machineBefore, ""); Log.Info("WinHTTP: machine-scope возвращён на " + machineBefore); }
             // The user scope is re-read and cleared again if it still holds our URL, but only when
             // no machine value was saved.
-            if (Nodes.IsOurPacUrl(WinHttp("user")) && managedBefore == null) { SetWinHttp("user", "", ""); Log.Info("WinHTTP: user-scope сброшен повторно"); }
+            if (Nodes.IsOurPacUrl(WinHttp("user")) && machineBefore == null) { SetWinHttp("user", "", ""); Log.Info("WinHTTP: user-scope сброшен повторно"); }
         }
         // WinINET is judged by the value read before the WinHTTP changes.
         if (Nodes.IsOurPacUrl(inet)) { SetWinInet(null); Log.Info("WinINET: AutoConfigURL удалён"); }
@@ -188,7 +188,7 @@ public static class SystemProxy {
         // The is-pattern binds first: policyBefore is ("none" or null). The policy value is
         // deleted only when it equals 0, no machine PAC was saved, the policy was absent or
         // unrecorded before Apply, advproxy exists and machine scope is now empty.
-        if (managedBefore == null && policyBefore is "none" or null && HasAdvProxy && WinHttp("machine") == null) {
+        if (machineBefore == null && policyBefore is "none" or null && HasAdvProxy && WinHttp("machine") == null) {
             try {
                 using var k = Registry.LocalMachine.OpenSubKey(PolicyKey, true);
                 if (k?.GetValue("ProxySettingsPerUser") is int v && v == 0) { k.DeleteValue("ProxySettingsPerUser", false); Log.Info("политика ProxySettingsPerUser снята"); }
