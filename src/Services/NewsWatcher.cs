@@ -62,11 +62,11 @@ public sealed class NewsWatcher : IDisposable
             {
                 // Первый запуск: запоминаем последнюю статью, но ничего не показываем — чтобы
                 // новая установка не вывалила все старые статьи.
-                Settings.Set("lastNewsId2", (JsonNode?)latest.Id);
+                Settings.Set("lastNewsId2", latest.Id);
                 return;
             }
             if (latest.Id == last) return;
-            Settings.Set("lastNewsId2", (JsonNode?)latest.Id);
+            Settings.Set("lastNewsId2", latest.Id);
             Log.Info("новая статья в ленте: " + latest.Title);
             // Raised on a background thread, not on the UI thread.
             NewItem?.Invoke(latest);

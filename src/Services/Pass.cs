@@ -174,7 +174,7 @@ public static class Pass
     /// </summary>
     public static string NodeUrl(AppNode n)
     {
-        var s=(Settings.Snapshot()["passNodes"] as JsonObject);
+        var s=Settings.Snapshot()["passNodes"] as JsonObject;
         var u=s==null?null:JsonFile.Str(s,n.Id);
         return u!=null&&NodeRe.IsMatch(u)?u:n.PassUrl;
     }
@@ -187,7 +187,6 @@ public static class Pass
     {
         if(cfg is not JsonObject o)return;
         var snap=Settings.Snapshot();
-        bool changed=false;
         var fn=JsonFile.Str(o,"fn");
         if(fn!=null&&(!FnRe.IsMatch(fn)||fn==JsonFile.Str(snap,"passFn")))fn=null;
         JsonObject? nodes=null;
@@ -206,9 +205,8 @@ public static class Pass
                 if(fn!=null)s["passFn"]=fn;
                 if(nodes!=null)s["passNodes"]=nodes;
             });
-            changed=true;
+            Log.Info("Квитанции ("+reason+"): адреса с сервера приняты");
         }
-        if(changed)Log.Info("Квитанции ("+reason+"): адреса с сервера приняты");
     }
     /// <summary>
     /// Chooses the route. With payments, the body holds the client id, the payments and the machine
@@ -486,7 +484,7 @@ public static class Pass
             ConnectCallback=async (ctx,ct)=>{
                 var s=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp){NoDelay=true};
                 try{await s.ConnectAsync(IPAddress.Parse(a),ctx.DnsEndPoint.Port,ct);
-                    return (Stream)new NetworkStream(s,true);
+                    return new NetworkStream(s,true);
                 }catch{s.Dispose();throw;}
             }}){Timeout=TimeSpan.FromSeconds(10)});
 
