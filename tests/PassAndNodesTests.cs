@@ -11,7 +11,7 @@ public class PassAndNodesTests : DataFolder
         await Pass.Tick("тест", force: true);
 
         Assert.Null(Pass.Read());
-        Assert.Equal(0, Pass.LastTicket!.Value.Item2);
+        Assert.Equal(0, Pass.LastTicket!.Value.Code);
         Assert.True(Pass.TicketRetryAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         Assert.Equal((Pass.Health.Problem, "Нет связи с сервером проверки подписки – повторим через минуту."), Pass.Summary());
     }

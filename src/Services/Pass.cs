@@ -68,7 +68,7 @@ public static class Pass
     /// Holds (Unix ms, HTTP code or 0 for a network failure, reason or error text) from the latest
     /// ticket attempt.
     /// </summary>
-    public static (long,int,string?)? LastTicket{get;private set;}
+    public static (long At,int Code,string? Reason)? LastTicket{get;private set;}
     /// <summary>
     /// Unix ms before which Tick will not ask for a ticket; 0 means no wait.
     /// </summary>
@@ -615,8 +615,8 @@ public static class Pass
                 "trial_used"=>"Сервер проверки считает пробный период уже использованным.",
                 _=>"Сервер проверки отказал: "+Denied});
         if(!valid){
-            if(LastTicket is {} last&&last.Item2!=200)
-                return (Health.Problem,Net.Blocked(last.Item3)
+            if(LastTicket is {} last&&last.Code!=200)
+                return (Health.Problem,Net.Blocked(last.Reason)
                     ?"Сервер проверки подписки: соединение запрещено на этом компьютере – проверьте брандмауэр и антивирус."
                     :"Нет связи с сервером проверки подписки – повторим через минуту.");
             return (Health.Pending,"Подтверждаем доступ…");
@@ -649,7 +649,7 @@ public static class Pass
         }
         var res=new JsonObject{["fn"]=FnUrl,["nodes"]=nodes};
         res["ticket"]=t==null?null:new JsonObject{["kind"]=t.Kind,["until"]=t.Until,["gotAt"]=t.GotAt,["refreshAfter"]=t.RefreshAfter};
-        res["lastTicket"]=LastTicket is {} last?new JsonObject{["at"]=last.Item1,["code"]=last.Item2,["reason"]=last.Item3}:null;
+        res["lastTicket"]=LastTicket is {} last?new JsonObject{["at"]=last.At,["code"]=last.Code,["reason"]=last.Reason}:null;
         res["denied"]=Denied;
         res["retryAt"]=TicketRetryAt;
         res["machine"]=MachineHash()[..8];
